@@ -154,9 +154,9 @@ namespace Cave.Security.Cryptography
                 }
                 else if (line.Trim() == "-----END CERTIFICATE-----")
                 {
-                    // The joined base64 text is handed to X509Certificate2 as ASCII bytes, which
-                    // accepts base64 encoded certificate data.
-                    result.Add(new X509Certificate2(System.Text.Encoding.ASCII.GetBytes(b.ToString())));
+                    // The joined base64 text is decoded to DER bytes, which X509Certificate2
+                    // accepts on every runtime.
+                    result.Add(new X509Certificate2(Convert.FromBase64String(b.ToString())));
                     b = null;
                 }
                 else

@@ -41,6 +41,7 @@ namespace CertInst.Tests
         }
 
         readonly StringWriter output = new StringWriter();
+        readonly TextWriter console = Console.Out;
 
         /// <summary>
         /// Unsets DISPLAY before any message box is tried, so that messages go to the console alone.
@@ -56,7 +57,7 @@ namespace CertInst.Tests
         public void Dispose()
         {
             Clean();
-            Console.SetOut(new StreamWriter(Console.OpenStandardOutput()) { AutoFlush = true });
+            Console.SetOut(console);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace CertInst.Tests
                 File.WriteAllText(fileName, File.ReadAllText("cacert.pem") + File.ReadAllText("testkey.pem"));
                 X509Certificate2[] certs = PEM.ReadCerts(fileName);
                 Assert.Equal(2, certs.Length);
-                Assert.Equal(new X509Certificate2("cacert.pem").Thumbprint, certs[0].Thumbprint);
+                Assert.Equal(CACertTests.Expected.Thumbprint, certs[0].Thumbprint);
                 Assert.Equal(new X509Certificate2("testkey.pem").Thumbprint, certs[1].Thumbprint);
             }
             finally

@@ -45,6 +45,7 @@ namespace CertInst
                 }
             }
 
+            store.Close();
             return result;
         }
 

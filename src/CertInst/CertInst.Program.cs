@@ -55,8 +55,8 @@ namespace CertInst
 
                 WindowsIdentity identity = WindowsIdentity.GetCurrent();
                 WindowsPrincipal principal = new WindowsPrincipal(identity);
-                bool IsAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
-                if (!IsAdmin)
+                bool isAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
+                if (!isAdmin)
                 {
                     // A runas restart would detach from the debugger, so this stops instead.
                     if (System.Diagnostics.Debugger.IsAttached)
@@ -66,36 +66,36 @@ namespace CertInst
                     }
                     Assembly assembly = typeof(Program).Assembly;
                     System.Diagnostics.Process process = System.Diagnostics.Process.GetCurrentProcess();
-                    System.Diagnostics.ProcessStartInfo t = process.StartInfo;
+                    System.Diagnostics.ProcessStartInfo startInfo = process.StartInfo;
                     // Each fallback is tried only when the previous path does not exist on disk.
-                    if (!File.Exists(t.FileName))
+                    if (!File.Exists(startInfo.FileName))
                     {
-                        t.FileName = process.MainModule.FileName;
+                        startInfo.FileName = process.MainModule.FileName;
                     }
 
-                    if (!File.Exists(t.FileName))
+                    if (!File.Exists(startInfo.FileName))
                     {
-                        t.FileName = assembly.Location;
+                        startInfo.FileName = assembly.Location;
                     }
 
-                    if (!File.Exists(t.FileName))
+                    if (!File.Exists(startInfo.FileName))
                     {
-                        t.FileName = assembly.ManifestModule.FullyQualifiedName;
+                        startInfo.FileName = assembly.ManifestModule.FullyQualifiedName;
                     }
 
-                    if (!File.Exists(t.FileName))
+                    if (!File.Exists(startInfo.FileName))
                     {
                         throw new Exception("Cannot start application as adiministrator!");
                     }
 
                     // Arguments are rejoined unquoted, which is fine for the fixed switch set
                     // accepted above.
-                    t.Arguments = string.Join(" ", args);
+                    startInfo.Arguments = string.Join(" ", args);
                     // The runas verb only takes effect through the shell, so UseShellExecute must
                     // be true.
-                    t.UseShellExecute = true;
-                    t.Verb = "runas";
-                    process = System.Diagnostics.Process.Start(t);
+                    startInfo.UseShellExecute = true;
+                    startInfo.Verb = "runas";
+                    process = System.Diagnostics.Process.Start(startInfo);
                     // Waiting lets this instance return the elevated instance's exit code.
                     process.WaitForExit();
                     return process.ExitCode;

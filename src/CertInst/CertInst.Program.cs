@@ -110,8 +110,7 @@ namespace CertInst
                     install = !CACert.IsInstalled(StoreLocation.LocalMachine);
                     if (install == true)
                     {
-                        DialogResult result;
-                        result = MessageBox.Show("This will install the following certificate:\n\n" + CACert.Get()[0], "Certificate installation", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+                        DialogResult result = MessageBox.Show("This will install the following certificate:\n\n" + CACert.Get()[0], "Certificate installation", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                         if (result != DialogResult.Yes)
                         {
                             return 5;
@@ -119,8 +118,7 @@ namespace CertInst
                     }
                     else
                     {
-                        DialogResult result;
-                        result = MessageBox.Show("This will remove the following certificate:\n\n" + CACert.Get()[0], "Certificate deinstallation", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
+                        DialogResult result = MessageBox.Show("This will remove the following certificate:\n\n" + CACert.Get()[0], "Certificate deinstallation", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
                         if (result != DialogResult.Yes)
                         {
                             return 5;

@@ -22,8 +22,7 @@ namespace CertInst
             // The resource is split on CR and LF with empty entries removed, so files with either
             // line ending parse the same.
             var texts = System.Text.Encoding.ASCII.GetString(Properties.Resources.cacert).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            var result = Cave.Security.Cryptography.PEM.ReadCerts(texts);
-            return result;
+            return Cave.Security.Cryptography.PEM.ReadCerts(texts);
         }
 
         /// <summary>

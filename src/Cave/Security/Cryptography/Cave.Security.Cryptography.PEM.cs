@@ -16,8 +16,8 @@ namespace Cave.Security.Cryptography
         /// </summary>
         static byte[] ReadData(BinaryReader reader, bool trim)
         {
-            byte b = reader.ReadByte();
-            if (b != 0x02)
+            byte tag = reader.ReadByte();
+            if (tag != 0x02)
             {
                 throw new Exception("Not an INTEGER!");
             }
@@ -145,25 +145,25 @@ namespace Cave.Security.Cryptography
         public static X509Certificate2[] ReadCerts(string[] texts)
         {
             var result = new System.Collections.Generic.List<X509Certificate2>();
-            System.Text.StringBuilder b = null;
+            System.Text.StringBuilder builder = null;
             foreach (string line in texts)
             {
                 if (line.Trim() == "-----BEGIN CERTIFICATE-----")
                 {
-                    b = new System.Text.StringBuilder();
+                    builder = new System.Text.StringBuilder();
                 }
                 else if (line.Trim() == "-----END CERTIFICATE-----")
                 {
                     // The joined base64 text is decoded to DER bytes, which X509Certificate2
                     // accepts on every runtime.
-                    result.Add(new X509Certificate2(Convert.FromBase64String(b.ToString())));
-                    b = null;
+                    result.Add(new X509Certificate2(Convert.FromBase64String(builder.ToString())));
+                    builder = null;
                 }
                 else
                 {
-                    if (b != null)
+                    if (builder != null)
                     {
-                        b.Append(line);
+                        builder.Append(line);
                     }
                 }
             }

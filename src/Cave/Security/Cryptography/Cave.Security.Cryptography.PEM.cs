@@ -79,7 +79,7 @@ namespace Cave.Security.Cryptography
             var reader = new BinaryReader(new MemoryStream(data));
             if (reader.ReadByte() != 0x30)
             {
-                throw new NotImplementedException(string.Format("SEQUENCE startmark missing!"));
+                throw new NotImplementedException("SEQUENCE startmark missing!");
             }
 
             int listLength = ReadIntSize(reader);
